@@ -37,7 +37,7 @@ public class BuildMain
 		}
 		else
 		{
-			ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Http.HttpChannel(8989), false);
+			ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Http.HttpChannel(new System.Collections.Hashtable { { "port", 8989 }, { "bindTo", "127.0.0.1" } }, null, null), false);
 			RemotingConfiguration.RegisterWellKnownServiceType(
 						new System.Runtime.Remoting.WellKnownServiceTypeEntry(typeof(RemotableBuilder), "RemotableBuilder.rem", WellKnownObjectMode.Singleton));
 		}
@@ -55,7 +55,7 @@ public class BuildMain
 		{
 			ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Http.HttpChannel(), false);
 			RemotingConfiguration.RegisterWellKnownClientType(
-					new System.Runtime.Remoting.WellKnownClientTypeEntry(typeof(RemotableBuilder), "http://localhost:8989/RemotableBuilder.rem"));
+					new System.Runtime.Remoting.WellKnownClientTypeEntry(typeof(RemotableBuilder), "http://127.0.0.1:8989/RemotableBuilder.rem"));
 		}
 
 		Build(args);

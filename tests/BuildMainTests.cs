@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Xunit;
 
 // Tests of BuildService's jobs, run through BuildMain.Main or the built BuildService.exe.
@@ -58,6 +61,10 @@ public class BuildMainTests
 		Process server = mono(exe + "-server");
 		server.StandardOutput.ReadLine();
 		string output = mono(exe + "-client \"" + path("info.xml") + "\" Greeter.dll").StandardOutput.ReadToEnd();
+		foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
+			foreach (UnicastIPAddressInformation a in n.GetIPProperties().UnicastAddresses)
+				if (!IPAddress.IsLoopback(a.Address))
+					Assert.Throws<SocketException>(() => new TcpClient(a.Address.AddressFamily).Connect(a.Address, 8989));
 		server.StandardInput.WriteLine();
 		server.WaitForExit();
 		Assert.Contains("SUCCESS", output);
