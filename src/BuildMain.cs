@@ -20,9 +20,9 @@ public class BuildMain
 
 		if (checkArgument(args, "-client"))
 		{
-			string[] _args = new string[args.Length - 1];
-			Array.Copy(args, 1, _args, 0, args.Length - 1);
-			BuildClient(_args);
+			string[] clientArgs = new string[args.Length - 1];
+			Array.Copy(args, 1, clientArgs, 0, args.Length - 1);
+			BuildClient(clientArgs);
 			return;
 		}
 
